@@ -3,7 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using ura.System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Text;
 
