@@ -47,9 +47,9 @@ namespace Almail2Becky.Tests
 			return File.ReadAllLines(path, ShiftJis);
 		}
 
-		private object Field(string name)
+		private static object Field(MainForm form, string name)
 		{
-			return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_form);
+			return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 		}
 
 		private object Call(string name, params object[] args)
@@ -83,8 +83,8 @@ namespace Almail2Becky.Tests
 				using(MainForm form = new MainForm())
 				{
 					Assert.Equal("AL-Mail32→Becky!2 メール変換", form.Text);
-					Assert.Equal("/data/al\\Mailbox", ((TextBox)typeof(MainForm).GetField("m_alPathTextBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text);
-					Assert.Equal("/data/b2", ((TextBox)typeof(MainForm).GetField("m_b2PathTextBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text);
+					Assert.Equal("/data/al\\Mailbox", ((TextBox)Field(form, "m_alPathTextBox")).Text);
+					Assert.Equal("/data/b2", ((TextBox)Field(form, "m_b2PathTextBox")).Text);
 				}
 			}
 			finally
@@ -126,7 +126,7 @@ namespace Almail2Becky.Tests
 			Array.Sort(folders, StringComparer.Ordinal);
 			Assert.Equal(new string[] {"!!!!Inbox", "!!!!Outbox", "!Trash", "保存"}, folders);
 			Assert.Equal(new string[] {Path.GetFileName(mb)}, Lines(Path.Combine(m_b2, "Folder.lst")));
-			Assert.Equal(2, Field("m_messages"));
+			Assert.Equal(2, Field(m_form, "m_messages"));
 		}
 
 		[Fact]
@@ -141,7 +141,7 @@ namespace Almail2Becky.Tests
 				Lines(Assert.Single(Directory.GetFiles(book, "*.bab"))));
 			Assert.Equal(new string[] {"BEGIN:VCARD", "FN:次郎", "EMAIL:jiro@example.com", "END:VCARD"},
 				Lines(Assert.Single(Directory.GetFiles(Path.Combine(book, "友達"), "*.bab"))));
-			Assert.Equal(2, Field("m_addresses"));
+			Assert.Equal(2, Field(m_form, "m_addresses"));
 		}
 
 		[Fact]
@@ -150,9 +150,9 @@ namespace Almail2Becky.Tests
 			Write("al/Account1/Account.ini", "[Property]\r\nTitle=仕事\r\n");
 			Write("al/Account1/Inbox.box/1.ALM", "Subject: test\r\n\r\nbody\r\n");
 			Write("al/Address", "花子: hanako@example.com\r\n");
-			((CheckBox)Field("m_configConvertCheckBox")).Checked = false;
-			((CheckBox)Field("m_messageConvertCheckBox")).Checked = false;
-			((CheckBox)Field("m_addressConvertCheckBox")).Checked = false;
+			((CheckBox)Field(m_form, "m_configConvertCheckBox")).Checked = false;
+			((CheckBox)Field(m_form, "m_messageConvertCheckBox")).Checked = false;
+			((CheckBox)Field(m_form, "m_addressConvertCheckBox")).Checked = false;
 
 			string mb = Execute();
 
