@@ -392,6 +392,8 @@ namespace Almail2Becky
 			catch(Exception d)
 			{
 				MessageBox.Show("実行中にエラーが発生しました。\r\n"+d.Message, "実行失敗", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				// finally still restores the controls; the summary below is for a finished run only
+				return;
 			}
 			finally
 			{
@@ -405,8 +407,6 @@ namespace Almail2Becky
 				this.SetProgressLabel("");
 			}
 			{
-				// This summary also shows after an error, once that error's message box has been
-				// closed.
 				string message = "変換を完了しました。";
 				if(this.m_messageConvertCheckBox.Checked)
 				{
