@@ -56,6 +56,7 @@ namespace Almail2Becky
 					mailboxPath = mailboxPath.TrimEnd(new char[] {'\\'});
 					mailboxPath += "\\Mailbox";
 				}
+				alRegistryKey.Close();
 			}
 			if(mailboxPath != null)
 			{
@@ -73,6 +74,7 @@ namespace Almail2Becky
 				{
 					dataDir = dataDir.TrimEnd(new char[] {'\\'});
 				}
+				b2RegistryKey.Close();
 			}
 			if(dataDir != null)
 			{
