@@ -531,8 +531,9 @@ namespace Almail2Becky
 						if(beginMatch.Success && sw == null)
 						{
 							// The counter is padded to five digits ahead of the name. For example,
-							// the third signature named "work" becomes "$$$00002work.txt".
-							string b2SignatureFile = b2Folder+"\\$$$"+signatureCount.ToString("00000")+beginMatch.Groups[1].Value+".txt";
+							// the third signature named "work" becomes "$$$00002work.txt". Characters
+							// not allowed in a file name are swapped as in folder names.
+							string b2SignatureFile = b2Folder+"\\"+this.AdjustFolderName("$$$"+signatureCount.ToString("00000")+beginMatch.Groups[1].Value)+".txt";
 							sw = new StreamWriter(b2SignatureFile, false, System.Text.Encoding.GetEncoding("Shift_JIS"));
 							continue;
 						}
