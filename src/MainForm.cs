@@ -851,15 +851,15 @@ namespace Almail2Becky
 
 			// Folder.lst作成
 			string folderListFile = b2Folder + "\\Folder.lst";
-			// The list file is opened in append mode. ConvertMailFolder, ConvertAccountFolder and
-			// ExecuteAlmailToBecky can each reach the same folder, so names already listed get
-			// added again.
+			// The list file is opened in append mode, so the folders it already lists keep their
+			// order, and only names it doesn't hold yet are added.
+			string[] listed = File.Exists(folderListFile) ? File.ReadAllLines(folderListFile, Encoding.GetEncoding("Shift_JIS")) : new string[0];
 			using(StreamWriter sw = new StreamWriter(folderListFile, true, Encoding.GetEncoding("Shift_JIS")))
 			{
 				for(int i = 0; i < dirs.Length; i++)
 				{
 					string dirName = Path.GetFileName(dirs[i]);
-					if(!dirName.StartsWith("#"))
+					if(!dirName.StartsWith("#") && Array.IndexOf(listed, dirName) < 0)
 						sw.WriteLine(dirName);
 				}
 			}
