@@ -391,9 +391,9 @@ namespace Almail2Becky
 			{
 				this.ExecuteAlmailToBecky(alFolder, b2Folder);
 			}
-			catch(Exception d)
+			catch(Exception ex)
 			{
-				MessageBox.Show("実行中にエラーが発生しました。\r\n"+d.Message, "実行失敗", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show("実行中にエラーが発生しました。\r\n"+ex.Message, "実行失敗", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				// finally still restores the controls; the summary below is for a finished run only
 				return;
 			}
@@ -585,13 +585,13 @@ namespace Almail2Becky
 			// User??? Folder
 			if(this.m_messageConvertCheckBox.Checked)
 			{
-				string[] alInboxFolders = Directory.GetDirectories(alFolder, "User*.box");
-				if(alInboxFolders != null && alInboxFolders.Length > 0)
+				string[] alUserFolders = Directory.GetDirectories(alFolder, "User*.box");
+				if(alUserFolders != null && alUserFolders.Length > 0)
 				{
-					for(int i = 0; i < alInboxFolders.Length; i++)
+					for(int i = 0; i < alUserFolders.Length; i++)
 					{
-						string alInboxFolder = alInboxFolders[i];
-						this.CreateAndConvertMailFolder(alInboxFolder, b2Folder);
+						string alUserFolder = alUserFolders[i];
+						this.CreateAndConvertMailFolder(alUserFolder, b2Folder);
 					}
 				}
 			}
@@ -660,16 +660,16 @@ namespace Almail2Becky
 			using(StreamWriter sw = new StreamWriter(b2File, true, Encoding.GetEncoding("Shift_JIS")))
 			{
 				string line = "";
-				bool bHeaderBlock = false;
+				bool bHeaderEnd = false;
 				bool bStatusOutput = false;
 				while((line = sr.ReadLine()) != null)
 				{
-					// The first empty line ends the header. From that line on bHeaderBlock stays
+					// The first empty line ends the header. From that line on bHeaderEnd stays
 					// true, so the status header is written exactly once, just before the blank
 					// separator line.
 					if(line.Length < 1)
-						bHeaderBlock = true;
-					if(bHeaderBlock && (!bStatusOutput))
+						bHeaderEnd = true;
+					if(bHeaderEnd && (!bStatusOutput))
 					{
 						// 何もステータス無しにしておく
 						sw.WriteLine("X-Becky-Status: 000001");
@@ -679,7 +679,7 @@ namespace Almail2Becky
 					if(line.StartsWith("."))
 						sw.Write(".");
 					sw.WriteLine(line);
-					if(bHeaderBlock)
+					if(bHeaderEnd)
 						bStatusOutput = true;
 				}
 				// 今回追加した . を書いておく
@@ -781,29 +781,29 @@ namespace Almail2Becky
 		private string CreateB2FolderName(string alFolder, string extension)
 		{
 			DirectoryInfo alInfo = new DirectoryInfo(alFolder);
-			TimeSpan sa = alInfo.CreationTime - new DateTime(1970, 1, 1, 9, 0, 0);
+			TimeSpan elapsed = alInfo.CreationTime - new DateTime(1970, 1, 1, 9, 0, 0);
 			// The name is the directory's creation time as seconds since 1970-01-01 09:00 local
 			// time, in 8 lowercase hex digits plus the extension. For example, a folder created
 			// 1970-01-01 09:01:40 gives 100 seconds, "00000064.mb". Two folders created in the
 			// same second get the same name and are merged into one target folder.
-			return ((uint)sa.TotalSeconds).ToString("x8")+extension;
+			return ((uint)elapsed.TotalSeconds).ToString("x8")+extension;
 		}
 		
 		// B2 File名作成
 		private string CreateB2FileName(string alFile, string extension)
 		{
 			FileInfo alInfo = new FileInfo(alFile);
-			TimeSpan sa = alInfo.CreationTime - new DateTime(1970, 1, 1, 9, 0, 0);
+			TimeSpan elapsed = alInfo.CreationTime - new DateTime(1970, 1, 1, 9, 0, 0);
 			// Same rule as CreateB2FolderName. Files created within the same second map to the
 			// same name, and ConvertMessage appends to an existing file rather than replacing it,
 			// so such messages end up joined in one .bmf file.
-			return ((uint)sa.TotalSeconds).ToString("x8")+extension;
+			return ((uint)elapsed.TotalSeconds).ToString("x8")+extension;
 		}
 
 		// B2フォルダ名: 調整
-		private string AdjustFolderName(string alFolder)
+		private string AdjustFolderName(string name)
 		{
-			string folderName = alFolder;
+			string folderName = name;
 			// Characters that Windows forbids in path names are swapped for their full-width
 			// forms, so a title taken from the ini file or an address group can be used as a
 			// directory name.
@@ -836,7 +836,7 @@ namespace Almail2Becky
 		private void CreateB2FolderList(string b2Folder)
 		{
 			// #から始まらないフォルダを数える
-			int imageCount = 0;
+			int folderCount = 0;
 			// Entries starting with "#" are left out of the list, which keeps template folders
 			// such as "#Tml" off it. A folder with no other subfolders gets no list file at all.
 			string[] dirs = Directory.GetDirectories(b2Folder, "*");
@@ -844,9 +844,9 @@ namespace Almail2Becky
 			{
 				string dirName = Path.GetFileName(dirs[i]);
 				if(!dirName.StartsWith("#"))
-					imageCount++;
+					folderCount++;
 			}
-			if(imageCount < 1)
+			if(folderCount < 1)
 				return;
 
 			// Folder.lst作成
