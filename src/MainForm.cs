@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Text;
 
@@ -440,14 +439,12 @@ namespace Almail2Becky
 			// folder named by its creation time.
 			if(alAccountFolders == null || alAccountFolders.Length < 1)
 				throw new ApplicationException(alFolder+"にアカウントが見つかりません");
-			string[] b2AccountFolders = new string[alAccountFolders.Length];
 
 			for(int i = 0; i < alAccountFolders.Length; i++)
 			{
 				string alAccountFolder = alAccountFolders[i];
 				// B2 Folder を作成
 				string b2AccountFolder = b2Folder + "\\" + CreateB2FolderName(alAccountFolder, ".mb");
-				b2AccountFolders[i] = b2AccountFolder;
 				
 				SetProgressLabel(alAccountFolder);
 	
